@@ -135,7 +135,7 @@ namespace GhostSentinel
                 : "Может снизить нагрузку от анимаций. Текстуры, эффекты навыков и цветные купола остаются включёнными. Для применения перезапусти игру.", Left = 30, Top = 115, Width = 510, Height = 66, ForeColor = System.Drawing.Color.FromArgb(190, 222, 234) };
             divzHydro.Text = FeatureLanguage.IsEnglish ? "Simplified Hydro Blast and Aqua Splash" : "Упрощённые Hydro Blast и Aqua Splash";
             divzHydro.SetBounds(30, 199, 510, 32);
-            divzHydro.Checked = root != null && SkillVisualOptions.Load(root) == "divz-hydro";
+            divzHydro.Checked = root != null && SkillVisualOptions.Load(root) == "sysavia-hydro";
             Label visual = new Label { Text = FeatureLanguage.IsEnglish
                 ? "New Prominence, Hurricane and Hydro Blast effects are active. Aqua Splash has an alternate effect. This option switches the two water effects to compact projectiles on your next Play."
                 : "Новые эффекты Prominence, Hurricane и Hydro Blast включены. Aqua Splash использует альтернативный эффект. Эта опция переключает два водных навыка на компактные снаряды при следующем запуске.", Left = 30, Top = 237, Width = 510, Height = 68, ForeColor = System.Drawing.Color.FromArgb(190, 222, 234) };
@@ -153,16 +153,16 @@ namespace GhostSentinel
                 save.Enabled = false;
                 try
                 {
-                    // The package check runs only when switching to divz-hydro. Task.Run keeps the
+                    // The package check runs only when switching to sysavia-hydro. Task.Run keeps the
                     // download off the UI thread.
-                    if (root != null && divzHydro.Checked && SkillVisualOptions.Load(root) != "divz-hydro")
+                    if (root != null && divzHydro.Checked && SkillVisualOptions.Load(root) != "sysavia-hydro")
                     {
-                        try { await System.Threading.Tasks.Task.Run(delegate { PatchIntegrity.ParseEnvelope(System.Text.Encoding.UTF8.GetString(LicenseClient.DownloadVariant("manifest", 131072, "divz-hydro"))); }); }
+                        try { await System.Threading.Tasks.Task.Run(delegate { PatchIntegrity.ParseEnvelope(System.Text.Encoding.UTF8.GetString(LicenseClient.DownloadVariant("manifest", 131072, "sysavia-hydro"))); }); }
                         catch (Exception exception) { throw new IOException(FeatureLanguage.IsEnglish ? "The Hydro visual package is not available yet. Try again after the patch update." : "Визуальный пакет Hydro пока недоступен. Повтори после обновления патча.", exception); }
                     }
                     // Skill visuals are written first. If the animation save then throws, that
                     // change is already on disk and the dialog stays open.
-                    SkillVisualOptions.Save(root, divzHydro.Checked ? "divz-hydro" : "original");
+                    SkillVisualOptions.Save(root, divzHydro.Checked ? "sysavia-hydro" : "original");
                     AnimationOptions.Save(root, skip.Checked);
                     DialogResult = DialogResult.OK; Close();
                 }

@@ -16,7 +16,7 @@ namespace GhostSentinel
 		const string PendingName="GhostSentinel-variant-pending.json";
 		const string ManifestName="GhostSentinel-launch.portable.signed.json";
 		const string DownloadCache="GhostSentinel-download-cache";
-		static readonly string[] Names={
+		internal static readonly string[] Names={
 			"Interface.u","GhostAutoCraft.u","GhostLoot.u","GhostDomeIdentity.u","GhostDomePreview.u",
 			"GhostDomeVisuals.u","GhostFeatureLab.u","GhostOlympiad.u","GhostOlympiadCompact.u",
 			"GhostSentinelEffectAssets.u","GhostSentinelIconFix.u","GhostSentinelRangeAssets.u",
@@ -28,7 +28,7 @@ namespace GhostSentinel
 			"system/Option.ini",
 			"system/GhostSentinel-visual-profile.ini",
 			"system/GhostSentinel-custom-systemmsg.ini",
-			"system/GhostSentinel-divz-systemmsg.ini"
+			"system/GhostSentinel-sysavia-systemmsg.ini"
 		};
 
 		static bool Matches(string root,string path,PatchIntegrity.Asset item)
