@@ -96,20 +96,17 @@ namespace GhostSentinel {
   /// A licensed file of a visual profile: "manifest" is its signed asset list, other names are
   /// asset paths.
   /// </summary>
-  internal static byte[] DownloadVariant(string name, long limit, string profile) {
-   try { return UpdateCore.Fetch("updates/variant/" + profile + "/" + name, limit, null); }
+  internal static byte[] DownloadVariant(string name, long limit, string profile) { return DownloadVariant(name, limit, profile, null); }
+  static byte[] DownloadVariant(string name, long limit, string profile, Action<long, long, double> report) {
+   try { return UpdateCore.Fetch("updates/variant/" + profile + "/" + name, limit, report); }
    catch (WebException e) { throw Refusal(e); }
   }
   /// <summary>
   /// A cache file that already has the wanted length and SHA-256 is kept.
   /// </summary>
   internal static void DownloadVariantFile(string asset, string cachePath, long bytes, string sha256, Action<long, long> progress, string profile) {
-   if (!File.Exists(cachePath) || new FileInfo(cachePath).Length != bytes || !UpdateCore.Hash(cachePath).Equals(sha256, StringComparison.OrdinalIgnoreCase)) {
-    byte[] data;
-    try { data = UpdateCore.Fetch("updates/variant/" + profile + "/" + asset, bytes, delegate(long received, long total, double rate) { progress(received, total); }); }
-    catch (WebException e) { throw Refusal(e); }
-    File.WriteAllBytes(cachePath, data);
-   }
+   if (!File.Exists(cachePath) || new FileInfo(cachePath).Length != bytes || !UpdateCore.Hash(cachePath).Equals(sha256, StringComparison.OrdinalIgnoreCase))
+    File.WriteAllBytes(cachePath, DownloadVariant(asset, bytes, profile, delegate(long received, long total, double rate) { progress(received, total); }));
    progress(bytes, bytes);
   }
  }
