@@ -52,15 +52,7 @@ namespace GhostSentinel {
    if (!Validate(release)) return false;
    string target = Running, staged = Staged(target);
    try {
-    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(release.url);
-    request.AllowAutoRedirect = false; request.Timeout = 30000; request.ReadWriteTimeout = 60000; request.UserAgent = "GhostSentinel/" + UpdateCore.AppVersion;
-    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-    using (Stream input = response.GetResponseStream())
-    using (FileStream output = File.Create(staged)) {
-     if (response.StatusCode != HttpStatusCode.OK || response.ContentLength > MaxBytes) throw new IOException("Некорректный ответ сервера.");
-     byte[] buffer = new byte[128 * 1024]; int n;
-     while ((n = input.Read(buffer, 0, buffer.Length)) > 0) { if (output.Length + n > MaxBytes) throw new IOException("Размер загрузки превышен."); output.Write(buffer, 0, n); }
-    }
+    File.WriteAllBytes(staged, UpdateCore.Download((HttpWebRequest)WebRequest.Create(release.url), MaxBytes, null));
     VerifyBinary(staged, release);
    } catch { if (File.Exists(staged)) File.Delete(staged); throw; }
    using (Process.Start(new ProcessStartInfo(staged, "--apply-launcher \"" + target + "\" " + Process.GetCurrentProcess().Id) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(target) })) { }
