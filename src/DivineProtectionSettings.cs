@@ -33,12 +33,15 @@ namespace GhostSentinel {
             return result.TrimEnd('\r', '\n') + newline;
         }
         /// <summary>
-        /// Preserves the detected encoding and writes nothing when the text is unchanged. The
-        /// backup is made once and never overwritten.
+        /// Preserves the detected encoding and writes nothing when the text is unchanged: a file
+        /// without a byte order mark stays without one, and one that is not valid UTF-8 (a legacy
+        /// codepage) is read and written byte for byte. The backup is made once and never
+        /// overwritten.
         /// </summary>
         static bool Update(string root, string relative, string section, string key, string value) {
             string path = UpdateCore.Safe(root, relative); string original = ""; Encoding encoding = new UTF8Encoding(false);
-            if (File.Exists(path)) using (StreamReader reader = new StreamReader(path, Encoding.UTF8, true)) { original = reader.ReadToEnd(); encoding = reader.CurrentEncoding; }
+            if (File.Exists(path)) try { using (StreamReader reader = new StreamReader(path, new UTF8Encoding(false, true), true)) { original = reader.ReadToEnd(); encoding = reader.CurrentEncoding; } }
+                catch (DecoderFallbackException) { encoding = L2Ini413.ByteText; original = File.ReadAllText(path, encoding); }
             // Newline normalisation alone counts as a change, so a file without a final newline is
             // rewritten.
             string current = Set(original, section, key, value); if (current == original) return false;

@@ -110,7 +110,8 @@ internal static class FeaturePreferences {
   // Appends every key not yet written. The shared set makes each key appear once, even across
   // several [Visuals] sections.
   Action writeVisuals=delegate { for(int j=0;j<Keys.Length;j++) if(written.Add(Keys[j])) output.Add(Keys[j]+"="+Bound(values[j],j)); };
-  foreach(string raw in Regex.Split(text.TrimStart('\uFEFF'),"\r?\n")) {
+  // The final line break is dropped before the split, so it does not come back as a blank line.
+  foreach(string raw in Regex.Split(Regex.Replace(text.TrimStart('\uFEFF'),"\r?\n\\z",""),"\r?\n")) {
    string line=raw.Trim();
    // On leaving a [Visuals] section, missing keys are flushed before the next header, so they stay
    // inside that section.
@@ -133,8 +134,9 @@ internal static class FeaturePreferences {
  static void WritePreferences(string root,string path,int[] values,Action beforeCommit) {
   string text=""; System.Text.Encoding encoding=new System.Text.UTF8Encoding(false);
   // The encoding is detected from the byte order mark and reused on write, e.g. a UTF-16 LE file
-  // keeps its FF FE prefix. A new file is written as UTF-8 without a BOM.
-  if(File.Exists(path)) using(StreamReader reader=new StreamReader(path,System.Text.Encoding.UTF8,true)) { text=reader.ReadToEnd(); encoding=reader.CurrentEncoding; }
+  // keeps its FF FE prefix, and a file without one stays without one. A file that is not valid
+  // UTF-8 (a legacy codepage) is kept byte for byte. A new file is written as UTF-8 without a BOM.
+  if(File.Exists(path)) try { using(StreamReader reader=new StreamReader(path,new System.Text.UTF8Encoding(false,true),true)) { text=reader.ReadToEnd(); encoding=reader.CurrentEncoding; } } catch(System.Text.DecoderFallbackException) { encoding=L2Ini413.ByteText; text=File.ReadAllText(path,encoding); }
   // The random temp name avoids clashing with a leftover temp file. The backup path is fixed, so
   // each save overwrites the previous backup.
   string merged=Merge(text,values); string tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp"; string backup=UpdateCore.Safe(root,"system/GhostSentinel-features.ini.previous");

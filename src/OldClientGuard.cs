@@ -13,11 +13,13 @@ namespace GhostSentinel {
    if(ExpectedBin.Length != 64) throw new Exception("OLD client fingerprint differs");
    string temp = Path.Combine(Path.GetTempPath(), "gs-old-build-" + Guid.NewGuid().ToString("N"));
    Directory.CreateDirectory(Path.Combine(temp, "system"));
-   // A short text file stands in for a client of another version and must be rejected.
-   File.WriteAllText(Path.Combine(temp, "system", "l2.bin"), "NEW fixture");
-   bool rejected = false;
-   try { Verify(temp); } catch(IOException) { rejected = true; }
-   if(!rejected) throw new Exception("NEW client was accepted by OLD guard");
+   try {
+    // A short text file stands in for a client of another version and must be rejected.
+    File.WriteAllText(Path.Combine(temp, "system", "l2.bin"), "NEW fixture");
+    bool rejected = false;
+    try { Verify(temp); } catch(IOException) { rejected = true; }
+    if(!rejected) throw new Exception("NEW client was accepted by OLD guard");
+   } finally { Directory.Delete(temp, true); }
   }
  }
 }

@@ -166,6 +166,7 @@ namespace GhostSentinel {
             if (MatchesSigned(Relative, xdat, modified.Length, TemplateHash))
                 throw new Exception("Unrelated layout modification accepted");
             File.WriteAllBytes(xdat, original);
+            File.Delete(Path.Combine(fixture, "system/GhostSentinel-tactical.ini"));
             Console.WriteLine(
                 "PASS: tactical sizes 24/32/60/88/128; only two native size fields change; unrelated modifications rejected");
         }

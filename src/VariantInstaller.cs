@@ -104,10 +104,12 @@ namespace GhostSentinel
 					oldSha256=entry.oldSha256,temp=target+".download-"+journal.suffix,
 					backup=target+".backup-"+journal.suffix});
 			}
-			// If the client verifies against its installed manifest, the install got past every
-			// replace. Only cleanup is left, and nothing is rolled back.
+			// If the manifest, which is replaced last, has left its temp and the client verifies
+			// against it, the install got past every replace. Only cleanup is left, and nothing is
+			// rolled back.
 			bool original=false;
-			try{PatchIntegrity.Verify(root);original=true;}
+			try{PatchIntegrity.Verify(root);original=!System.IO.File.Exists(
+				UpdateCore.Safe(root,ManifestName)+".download-"+journal.suffix);}
 			catch(System.IO.IOException){}catch(System.FormatException){}
 			catch(System.ArgumentException){}catch(System.InvalidOperationException){}
 			catch(System.Security.Cryptography.CryptographicException){}

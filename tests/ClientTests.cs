@@ -59,6 +59,25 @@ namespace GhostSentinel.Tests
             Assert.Equal(damaged, File.ReadAllBytes(user));
         }
 
+        /// <summary>
+        /// The install's SkillFx.ini and externder.ini settings and the settings dialog's saves
+        /// keep a file without a byte order mark without one, and a legacy codepage byte for byte.
+        /// </summary>
+        [Fact]
+        public void IniRewritesKeepTheFileEncoding()
+        {
+            string root = Stand.Client(), skill = Path.Combine(root, "system", "SkillFx.ini"), animation = Path.Combine(root, "system", "externder.ini");
+            File.WriteAllBytes(skill, Bytes.GetBytes("[Cfg]\r\n; r\u00e9glages\r\nAnimMaster=0\r\n"));
+            File.WriteAllText(animation, "[SkillAnim]\r\nenabled=0\r\n");
+            Assert.True(DivineProtectionSettings.Ensure(root));
+            Assert.StartsWith("[Cfg]\r\n; r\u00e9glages\r\nAnimMaster=1\r\n", Bytes.GetString(File.ReadAllBytes(skill)));
+            Assert.Equal("[SkillAnim]\r\nenabled=1\r\n", Bytes.GetString(File.ReadAllBytes(animation)));
+            string preferences = Path.Combine(root, "system", "GhostSentinel-features.ini");
+            FeaturePreferences.Save(root, FeaturePreferences.Defaults);
+            FeaturePreferences.Save(root, FeaturePreferences.Defaults);
+            Assert.NotEqual((byte)0xEF, File.ReadAllBytes(preferences)[0]);
+        }
+
         [Fact]
         public void MigrationSetsAsideThenCommitsOrPutsBack()
         {
