@@ -87,13 +87,13 @@ namespace GhostSentinel {
             Assert(LicenseClient.FormatKey("1234567890abcdef1234567890abcdef") ==
                 "GS-12345678-90ABCDEF-12345678-90ABCDEF", "key normalization preserved");
             // Each step below changes one field of a passing release, so every failure points to
-            // that field. The test treats 3.3.37 as the running launcher version.
+            // that field.
             LauncherUpdate.Release release = new LauncherUpdate.Release {
                 version = "99.0.0", sha256 = new string('a', 64),
                 url = "https://launcher-host.example/GhostSentinel-Exclusive.exe"
             };
             Assert(LauncherUpdate.Validate(release), "new launcher update accepted");
-            release.version = "3.3.37"; Assert(!LauncherUpdate.Validate(release), "same launcher does not update");
+            release.version = UpdateCore.AppVersion; Assert(!LauncherUpdate.Validate(release), "same launcher does not update");
             release.version = "1.0.0"; Assert(!LauncherUpdate.Validate(release), "older launcher does not update");
             release.url = "http://updates-host.example/GhostSentinel-Exclusive.exe";
             Reject(() => LauncherUpdate.Validate(release), "insecure launcher URL rejected");
@@ -147,7 +147,7 @@ namespace GhostSentinel {
             File.WriteAllText(UpdateCore.Safe(root, dependency.file), "base");
             // Both pending marker names must block play and launch. Each marker is deleted before
             // the next.
-            foreach (string marker in new[] { "GhostSentinel-native-pending.json", "GhostSentinel-pending.json" }) {
+            foreach (string marker in new[] { UpdateCore.Pending, "GhostSentinel-pending.json" }) {
                 File.WriteAllText(UpdateCore.Safe(root, marker), "pending");
                 Assert(!UpdateCore.CanLaunch(root), "unfinished write disables play");
                 Action start = () => offline.LaunchInfo(); Reject(start, "unfinished write blocks launch handler");
@@ -174,7 +174,7 @@ namespace GhostSentinel {
             // FailAfter = 1 makes the install fail partway; -1 below turns the injection off.
             core.FailAfter = 1; Reject(() => core.Install(core.Check()), "injected install failure");
             Assert(File.ReadAllText(UpdateCore.Safe(root, update.file)) == "old payload" && !File.Exists(UpdateCore.Safe(root, added.file)), "rollback restores previous file and missing state");
-            Assert(!File.Exists(UpdateCore.Safe(root, "GhostSentinel-native-pending.json")), "rollback clears pending marker");
+            Assert(!File.Exists(UpdateCore.Safe(root, UpdateCore.Pending)), "rollback clears pending marker");
             core.FailAfter = -1;
             string archive = UpdateCore.Safe(feed, update.download.name); byte[] good = File.ReadAllBytes(archive);
             File.WriteAllText(archive, "corrupt"); Reject(() => core.Install(core.Check()), "corrupt archive blocked before writes");
@@ -211,7 +211,7 @@ namespace GhostSentinel {
             // Recover must restore the saved original.
             string interrupted = "GhostSentinel-backups/native-" + Guid.NewGuid().ToString("N"), interruptedPath = UpdateCore.Safe(root, interrupted);
             FileEntry original = Entry(interruptedPath, "original/" + update.file, "pre-interruption");
-            File.WriteAllText(UpdateCore.Safe(root, "GhostSentinel-native-pending.json"), UpdateCore.Serialize(new Journal { root = root, folder = interrupted, entries = new[] { new SavedFile { file = update.file, existed = true, sha256 = original.sha256 } } }));
+            File.WriteAllText(UpdateCore.Safe(root, UpdateCore.Pending), UpdateCore.Serialize(new Journal { root = root, folder = interrupted, entries = new[] { new SavedFile { file = update.file, existed = true, sha256 = original.sha256 } } }));
             core.Recover();
             Assert(File.ReadAllText(UpdateCore.Safe(root, update.file)) == "pre-interruption", "recover interrupted transaction");
             // The final constructor argument false selects production rules, where d3d9.dll is
