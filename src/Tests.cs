@@ -13,7 +13,6 @@ namespace GhostSentinel {
     /// behind.
     /// </summary>
     internal static class Tests {
-        static Action et;
         static void Assert(bool v, string name) { if (!v) throw new Exception("FAIL: " + name); results.Add("PASS: " + name); }
         /// <summary>
         /// Any exception type counts as a rejection. The step fails only when the action completes.
@@ -150,7 +149,7 @@ namespace GhostSentinel {
             foreach (string marker in new[] { UpdateCore.Pending, "GhostSentinel-pending.json" }) {
                 File.WriteAllText(UpdateCore.Safe(root, marker), "pending");
                 Assert(!UpdateCore.CanLaunch(root), "unfinished write disables play");
-                Action start = () => offline.LaunchInfo(); Reject(start, "unfinished write blocks launch handler");
+                Reject(() => offline.LaunchInfo(), "unfinished write blocks launch handler");
                 File.Delete(UpdateCore.Safe(root, marker));
             }
             Assert(!UpdateCore.CanLaunch(Path.Combine(root, "missing")), "missing game cannot launch");
