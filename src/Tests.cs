@@ -17,7 +17,7 @@ namespace GhostSentinel {
         /// <summary>
         /// Any exception type counts as a rejection. The step fails only when the action completes.
         /// </summary>
-        static void Reject(Action a, string name) { bool b = false; try { a(); } catch { b = true; } Assert(b, name); }
+        static void Reject(Action a, string name) { bool rejected = false; try { a(); } catch { rejected = true; } Assert(rejected, name); }
         static FileEntry Entry(string root, string name, string content) {
             string p = UpdateCore.Safe(root, name); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllText(p, content);
             return new FileEntry { file = name, sha256 = UpdateCore.Hash(p), bytes = new FileInfo(p).Length };
@@ -39,9 +39,9 @@ namespace GhostSentinel {
                 LocalDiagnostics.IsDiagnosticLine("History: UObject::execClassContext") &&
                 !LocalDiagnostics.IsDiagnosticLine("(08:24:22) Log: normal gameplay"), "timestamped crash lines retained without normal chat");
             string rawChat = "History: XMLUIManager::ExecuteUIEvent <+ ID:540, param=Type=2 Msg=secret chat text <- SayPacket2";
-            string restored = LocalDiagnostics.Clean(rawChat);
-            Assert(restored.Contains("ID:540") && restored.Contains("SayPacket2") &&
-                !restored.Contains("secret chat text"), "chat payload removed from crash diagnostics");
+            string cleaned = LocalDiagnostics.Clean(rawChat);
+            Assert(cleaned.Contains("ID:540") && cleaned.Contains("SayPacket2") &&
+                !cleaned.Contains("secret chat text"), "chat payload removed from crash diagnostics");
             Assert(LocalDiagnostics.NativeBaseline("system/Engine.dll",
                     "611875AEC7D1D144F834D57E48618CF1FE8BFB30D7A33F6EEF21CDF1B948E955").Contains("matches") &&
                 LocalDiagnostics.NativeBaseline("system/NWindow.dll", "bad").Contains("differs") &&
@@ -127,8 +127,8 @@ namespace GhostSentinel {
             FileEntry update = Entry(source, "system/Test.u", "new payload");
             FileEntry added = Entry(source, "system/New.u", "new file");
             Archive(feed, source, update); Archive(feed, source, added);
-            Manifest v = new Manifest { schema = 1, version = "2.1.10", minimumUpdaterVersion = "2.0.0", files = new[] { update, added }, baseClientDependencies = new[] { dependency } };
-            File.WriteAllText(Path.Combine(feed, "update-manifest.json"), UpdateCore.Serialize(v));
+            Manifest manifest = new Manifest { schema = 1, version = "2.1.10", minimumUpdaterVersion = "2.0.0", files = new[] { update, added }, baseClientDependencies = new[] { dependency } };
+            File.WriteAllText(Path.Combine(feed, "update-manifest.json"), UpdateCore.Serialize(manifest));
             // Gives the client an outdated Test.u while New.u stays missing, so Check finds two
             // changed entries.
             Entry(root, update.file, "old payload");
@@ -153,9 +153,9 @@ namespace GhostSentinel {
                 File.Delete(UpdateCore.Safe(root, marker));
             }
             Assert(!UpdateCore.CanLaunch(Path.Combine(root, "missing")), "missing game cannot launch");
-            // The JSON round trip yields an independent copy, so the edits below leave v
+            // The JSON round trip yields an independent copy, so the edits below leave manifest
             // unchanged.
-            Manifest current = UpdateCore.Json<Manifest>(UpdateCore.Serialize(v));
+            Manifest current = UpdateCore.Json<Manifest>(UpdateCore.Serialize(manifest));
             current.minimumUpdaterVersion = "3.0.2"; core.Validate(current); Assert(true, "accept required launcher 3.0.2");
             current.minimumUpdaterVersion = "99.0.0"; Reject(() => core.Validate(current), "reject future launcher requirement");
             // Schema is the only invalid field here, beside an acceptable updater version.
@@ -166,7 +166,7 @@ namespace GhostSentinel {
             Reject(() => UpdateCore.Safe(root, "../outside"), "reject path traversal");
             Reject(() => UpdateCore.Safe(root, "system/Test.u:stream"), "reject alternate data streams");
             Reject(() => UpdateCore.Safe(root, "system/../escape"), "reject nested traversal");
-            Manifest duplicate = UpdateCore.Json<Manifest>(UpdateCore.Serialize(v));
+            Manifest duplicate = UpdateCore.Json<Manifest>(UpdateCore.Serialize(manifest));
             duplicate.files = new[] { update, update };
             Reject(() => core.Validate(duplicate), "reject duplicate manifest paths");
             Assert(core.Check().changed.Length == 2, "detect changed and missing files");
@@ -216,7 +216,7 @@ namespace GhostSentinel {
             // The final constructor argument false selects production rules, where d3d9.dll is
             // forbidden.
             UpdateCore prod = new UpdateCore(root, feed, null, false);
-            Manifest injected = UpdateCore.Json<Manifest>(UpdateCore.Serialize(v));
+            Manifest injected = UpdateCore.Json<Manifest>(UpdateCore.Serialize(manifest));
             injected.files[0].file = "system/d3d9.dll";
             Reject(() => prod.Validate(injected), "production forbids d3d9 modification");
             // The fixture path is appended so the results show where the test files were written.
