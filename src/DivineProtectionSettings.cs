@@ -12,23 +12,22 @@ namespace GhostSentinel {
         /// </summary>
         static string Set(string text, string section, string key, string value) {
             string newline = text.Contains("\r\n") ? "\r\n" : "\n";
-            string[] lines = Regex.Split(text, @"\r?\n");
-            var sections = new System.Collections.Generic.List<string>(lines);
+            var lines = new System.Collections.Generic.List<string>(Regex.Split(text, @"\r?\n"));
             var headerIndices = new System.Collections.Generic.List<int>();
-            for (int i = 0; i < sections.Count; i++) if (string.Equals(sections[i].Trim(), "[" + section + "]", StringComparison.OrdinalIgnoreCase)) headerIndices.Add(i);
+            for (int i = 0; i < lines.Count; i++) if (string.Equals(lines[i].Trim(), "[" + section + "]", StringComparison.OrdinalIgnoreCase)) headerIndices.Add(i);
             if (headerIndices.Count == 0) {
-                while (sections.Count > 0 && sections[sections.Count - 1] == "") sections.RemoveAt(sections.Count - 1);
-                if (sections.Count > 0) sections.Add("");
-                sections.Add("[" + section + "]"); sections.Add(key + "=" + value);
+                while (lines.Count > 0 && lines[lines.Count - 1] == "") lines.RemoveAt(lines.Count - 1);
+                if (lines.Count > 0) lines.Add("");
+                lines.Add("[" + section + "]"); lines.Add(key + "=" + value);
             } else for (int index = headerIndices.Count - 1; index >= 0; index--) {
                 int header = headerIndices[index];
-                int next = sections.Count;
-                for (int i = header + 1; i < sections.Count; i++) if (Regex.IsMatch(sections[i], @"^\s*\[.+\]\s*$")) { next = i; break; }
+                int next = lines.Count;
+                for (int i = header + 1; i < lines.Count; i++) if (Regex.IsMatch(lines[i], @"^\s*\[.+\]\s*$")) { next = i; break; }
                 bool replaced = false;
-                for (int i = header + 1; i < next; i++) if (Regex.IsMatch(sections[i], @"^\s*" + Regex.Escape(key) + @"\s*=", RegexOptions.IgnoreCase)) { sections[i] = key + "=" + value; replaced = true; }
-                if (!replaced) sections.Insert(next, key + "=" + value);
+                for (int i = header + 1; i < next; i++) if (Regex.IsMatch(lines[i], @"^\s*" + Regex.Escape(key) + @"\s*=", RegexOptions.IgnoreCase)) { lines[i] = key + "=" + value; replaced = true; }
+                if (!replaced) lines.Insert(next, key + "=" + value);
             }
-            string result = string.Join(newline, sections);
+            string result = string.Join(newline, lines);
             // Exactly one trailing newline: "a=1\n\n" becomes "a=1\n".
             return result.TrimEnd('\r', '\n') + newline;
         }

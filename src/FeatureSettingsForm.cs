@@ -111,8 +111,8 @@ namespace GhostSentinel {
             Controls.Add(new Label { Text = "Поведение в бою", Left = 44, Top = 310, Width = 360, Height = 28, Font = new Font("Segoe UI Semibold", 12F), ForeColor = Color.FromArgb(112, 212, 237), BackColor = Color.Transparent });
             Controls.Add(new Label { Text = FeatureLanguage.IsEnglish ? "Bohpts target markers are enabled" : "Стандартные маркеры цели Bohpts включены", Left = 44, Top = 600, Width = 390, Height = 34, ForeColor = Color.FromArgb(190, 222, 234), BackColor = Color.Transparent });
             Controls.Add(new Label { Text = "Эффекты и уведомления", Left = 485, Top = 97, Width = 380, Height = 28, Font = new Font("Segoe UI Semibold", 12F), ForeColor = Color.FromArgb(112, 212, 237), BackColor = Color.Transparent });
-            GhostHelpCard output = new GhostHelpCard { Left = 483, Top = 286, Width = 394, Height = 132 };
-            output.ShowInfo(FeatureLanguage.IsEnglish ? "HELP" : "ПОДСКАЗКА", FeatureLanguage.IsEnglish ? "Point to a setting to see what it changes." : "Наведите курсор на настройку, чтобы узнать, на что она влияет.", "info"); Controls.Add(output);
+            GhostHelpCard helpCard = new GhostHelpCard { Left = 483, Top = 286, Width = 394, Height = 132 };
+            helpCard.ShowInfo(FeatureLanguage.IsEnglish ? "HELP" : "ПОДСКАЗКА", FeatureLanguage.IsEnglish ? "Point to a setting to see what it changes." : "Наведите курсор на настройку, чтобы узнать, на что она влияет.", "info"); Controls.Add(helpCard);
             Controls.Add(new Label { Text = "Обслуживание", Left = 485, Top = 436, Width = 380, Height = 28, Font = new Font("Segoe UI Semibold", 12F), ForeColor = Color.FromArgb(112, 212, 237), BackColor = Color.Transparent });
             GhostFlatButton animations = new GhostFlatButton { Text = FeatureLanguage.IsEnglish ? "Animations and controls" : "Анимации и управление", Left = 485, Top = 615, Width = 390, Height = 37 };
             // The handler has no root check. animations is disabled below when root is null.
@@ -120,17 +120,17 @@ namespace GhostSentinel {
             animations.Enabled = root != null; StyleButton(animations, false); Controls.Add(animations);
             // Descriptions are bound last so the help card and the size steppers are in their
             // final places.
-            BindDescriptions(output, numbers, shortcut, rollback, report);
+            BindDescriptions(helpCard, numbers, shortcut, rollback, report);
             // The form drags only from its own top 56 px, inside the 65 px painted header.
             this.MouseDown += new MouseEventHandler(DragHeader);
         }
-        private void BindDescriptions(GhostHelpCard output, CheckBox numbers, Button shortcut, Button rollback, Button report) {
+        private void BindDescriptions(GhostHelpCard helpCard, CheckBox numbers, Button shortcut, Button rollback, Button report) {
             // The language is chosen once, at bind time. Both hover and keyboard focus update the
             // help card. AccessibleDescription is what CheckDescriptions counts.
             Action<Control, string, string, string, string, string> bind = delegate(Control control, string titleRu, string titleEn, string ru, string en, string kind) {
                 string value = FeatureLanguage.IsEnglish ? en : ru; string title = FeatureLanguage.IsEnglish ? titleEn : titleRu; control.AccessibleDescription = value; hints.SetToolTip(control, value);
-                control.MouseEnter += delegate { output.ShowInfo(title, value, kind); };
-                control.GotFocus += delegate { output.ShowInfo(title, value, kind); };
+                control.MouseEnter += delegate { helpCard.ShowInfo(title, value, kind); };
+                control.GotFocus += delegate { helpCard.ShowInfo(title, value, kind); };
             };
             string[] rowLabels = { "Target debuff icons", "Party debuff icons", "Force-charge icon", "Damage-skill icon size" };
             string[] titlesRu = { "ДЕБАФФЫ ЦЕЛИ", "ДЕБАФФЫ ГРУППЫ", "ЗАРЯДЫ", "ЗНАЧОК УРОНА" };

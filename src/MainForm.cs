@@ -21,8 +21,8 @@ namespace GhostSentinel{
    Text="GhostSentinel";ClientSize=new Size(1000,760);StartPosition=FormStartPosition.CenterScreen;FormBorderStyle=FormBorderStyle.None;AutoScaleMode=AutoScaleMode.Dpi;Font=new Font("Segoe UI",10);BackColor=Color.FromArgb(224,235,244);ForeColor=Color.FromArgb(25,49,72);DoubleBuffered=true;
    // The decoded image is copied into a new Bitmap, because a GDI+ image from Image.FromStream
    // needs its stream kept open; the copy lets both be disposed here.
-   using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("background.png")){using(var s2=Image.FromStream(s)){art=new Bitmap(s2);}}
-   using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("brand.png")){using(var s2=Image.FromStream(s)){brand=new Bitmap(s2);}}
+   using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("background.png")){using(var image=Image.FromStream(s)){art=new Bitmap(image);}}
+   using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("brand.png")){using(var image=Image.FromStream(s)){brand=new Bitmap(image);}}
    using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico")){Icon=new Icon(s);}
    var min=Button("—",904,20,32,30,false);min.AccessibleName="Свернуть";min.Click+=delegate{WindowState=FormWindowState.Minimized;};var close=Button("×",946,20,32,30,false);close.AccessibleName="Закрыть";close.Click+=delegate{Close();};
    settings=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"GhostSentinel","native-settings.json");Label("GHOSTSENTINEL",112,26,660,49,28,ForeColor);Label("Твой мир начинается здесь",115,78,650,28,11,muted);Label("КЛИЕНТ ИГРЫ",80,148,500,22,9,gold);Label("Папка игры",36,176,360,27,15,ForeColor);Label("Выбери один раз. Мы запомним путь.",36,209,520,24,10,muted);

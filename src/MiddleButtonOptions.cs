@@ -48,18 +48,18 @@ namespace GhostSentinel {
    int start = section.Index + section.Length;
    var next = Regex.Match(text.Substring(start), @"(?m)^[ \t]*\[[^\]\r\n]+\]");
    int end = next.Success ? start + next.Index : text.Length;
-   string section_text = text.Substring(start, end - start);
+   string sectionText = text.Substring(start, end - start);
    // The rewritten line keeps its own line ending. With a null command the whole line, including
    // its break, is removed.
-   if(origin != null) section_text = Regex.Replace(section_text, @"(?im)^MiddleMouse=[^\r\n]*(?:\r?\n)?", m => command == null ? "" : "MiddleMouse=" + command + (m.Value.EndsWith("\r\n") ? "\r\n" : m.Value.EndsWith("\n") ? "\n" : ""));
+   if(origin != null) sectionText = Regex.Replace(sectionText, @"(?im)^MiddleMouse=[^\r\n]*(?:\r?\n)?", m => command == null ? "" : "MiddleMouse=" + command + (m.Value.EndsWith("\r\n") ? "\r\n" : m.Value.EndsWith("\n") ? "\n" : ""));
    else if(command != null){
     string line = text.Contains("\r\n") ? "\r\n" : "\n";
     // The header match stops before "\n", so the body normally starts with that newline. The new
     // key goes right after it, using the file's own break style. For example,
     // "[Engine.Input]\r\nA=1" becomes "[Engine.Input]\r\nMiddleMouse=X\r\nA=1".
-    section_text = section_text.StartsWith("\n") ? "\nMiddleMouse=" + command + line + section_text.Substring(1) : "MiddleMouse=" + command + line + section_text;
+    sectionText = sectionText.StartsWith("\n") ? "\nMiddleMouse=" + command + line + sectionText.Substring(1) : "MiddleMouse=" + command + line + sectionText;
    }
-   return text.Substring(0, start) + section_text + text.Substring(end);
+   return text.Substring(0, start) + sectionText + text.Substring(end);
   }
   internal static bool Load(string root){
    string path = UpdateCore.Safe(root, UserRelative);
@@ -102,14 +102,14 @@ namespace GhostSentinel {
    byte[] payload = L2Ini413.ByteText.GetBytes(merged);
    if(encrypted) payload = L2Ini413.Encode(payload);
    string pending = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-   string first_backup = UpdateCore.Safe(root, "system/User.ini.before-ghost-middle");
+   string firstBackup = UpdateCore.Safe(root, "system/User.ini.before-ghost-middle");
    try {
     File.WriteAllBytes(pending, payload);
     // The game is checked again after the slow work. If it was started meanwhile, User.ini is left
     // untouched.
     if(GuardLauncher.GameRunning(executable)) throw new IOException("Игра запущена во время изменения средней кнопки.");
     // Written only once, so it always holds the copy from before the first change.
-    if(!File.Exists(first_backup)) File.WriteAllBytes(first_backup, original);
+    if(!File.Exists(firstBackup)) File.WriteAllBytes(firstBackup, original);
     File.Replace(pending, path, null);
    } finally { if(File.Exists(pending)) File.Delete(pending); }
   }

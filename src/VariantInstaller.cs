@@ -107,13 +107,13 @@ namespace GhostSentinel
 			// If the manifest, which is replaced last, has left its temp and the client verifies
 			// against it, the install got past every replace. Only cleanup is left, and nothing is
 			// rolled back.
-			bool original=false;
-			try{PatchIntegrity.Verify(root);original=!System.IO.File.Exists(
+			bool completed=false;
+			try{PatchIntegrity.Verify(root);completed=!System.IO.File.Exists(
 				UpdateCore.Safe(root,ManifestName)+".download-"+journal.suffix);}
 			catch(System.IO.IOException){}catch(System.FormatException){}
 			catch(System.ArgumentException){}catch(System.InvalidOperationException){}
 			catch(System.Security.Cryptography.CryptographicException){}
-			if(!original)
+			if(!completed)
 			{
 				// The loop runs in reverse staging order, so the manifest, which is staged last,
 				// is restored first.
@@ -319,12 +319,12 @@ namespace GhostSentinel
 					using(System.IO.FileStream output=new System.IO.FileStream(manifestPartial,
 						System.IO.FileMode.CreateNew,System.IO.FileAccess.Write,
 						System.IO.FileShare.None)) output.Write(manifestBytes,0,manifestBytes.Length);
-					bool previousBytes=System.IO.File.Exists(manifestPath);
+					bool manifestExisted=System.IO.File.Exists(manifestPath);
 					// The manifest is staged last so it is replaced after every asset it
 					// describes.
 					staged.Add(new Staged{relative=ManifestName,target=manifestPath,temp=manifestPartial,
-						backup=manifestPath+".backup-"+suffix,existed=previousBytes,
-						oldSha256=previousBytes?UpdateCore.Hash(manifestPath):null});
+						backup=manifestPath+".backup-"+suffix,existed=manifestExisted,
+						oldSha256=manifestExisted?UpdateCore.Hash(manifestPath):null});
 					Dictionary<string,Staged> byRelative=staged.ToDictionary(item=>item.relative,
 						StringComparer.OrdinalIgnoreCase);
 					foreach(PatchIntegrity.Asset entry in list.files)
